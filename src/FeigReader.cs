@@ -45,7 +45,7 @@ namespace OBLAREN
 
         private OBIDTransMode Transmode;
 
-        public long Readername;
+        public long Readername { get { return devID; } set { devID = value; } }
 
         /// <summary>
         /// The device ID is the first run of digits in the reader name, so "Reader 1234" gives
@@ -128,6 +128,8 @@ namespace OBLAREN
         {
             int errcode = 0;
             RemoveDevice(devID);
+            ClearTagList();
+            tagserialnumber = "";
             return errcode;
         }
 

@@ -120,14 +120,6 @@ namespace OBLAREN
         }
     }
 
-    public interface INdefRecordPayload
-    {
-        byte[] GetRawData();
-        byte Text_Record_Status_Byte { get; set; }
-        byte[] Language_Code { get; set; }
-        string ToString();
-    }
-
     class NdefRecordPayload : INdefRecordPayload
     {
         public byte Text_Record_Status_Byte { get; set; }

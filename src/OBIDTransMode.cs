@@ -31,9 +31,9 @@ namespace OBLAREN
         {
             Frame.Clear();
             Frame.Add(mode); // 0x01 == read, 0x02 == write
-            // The length is in bits, e.g. 17 response bytes give 136 (0x88). crc_frame_len is a
-            // byte, so lobyte is always 0.
-            byte crc_frame_len = (byte)(numberofbytesinresponse * 8); // length in BITS
+            // The length is in bits, e.g. 17 response bytes give 136 (0x88), sent in two bytes,
+            // most significant first.
+            int crc_frame_len = numberofbytesinresponse * 8; // length in BITS
             byte lobyte = (byte)((crc_frame_len & 0xFF00) >> 8);
             byte hibyte = (byte)(crc_frame_len & 0x00FF);
             Frame.Add(lobyte);
