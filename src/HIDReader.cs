@@ -113,6 +113,9 @@ namespace OBLAREN
         private int SelectDevice()
         {
             int retCode = -1;
+            // An empty name selects the first available reader.
+            if (string.IsNullOrEmpty(Readername))
+                Readername = AvailableReaders.FirstOrDefault();
             // A reader counts as present only if it was in the list taken in the constructor.
             // Readers attached later are not seen.
             if (AvailableReaders.Contains(Readername))
@@ -306,6 +309,12 @@ namespace OBLAREN
                 if (EnableLogging)
                     FailureLogging.Log(DateTime.Now.ToString() + ": release context Error: " + HexConvert.IntegerToHexString(retCode) + Environment.NewLine);
                 retCode = -1;
+            }
+            else
+            {
+                // The released context closed the card handle: the next connect starts anew.
+                hContext = 0;
+                HIDconnactive = false;
             }
             return retCode;
         }
