@@ -83,7 +83,7 @@ namespace FEDM.Core
         {
             tags = new Dictionary<string, TH_Base>();
             byte[] answer = module.Transceive(new byte[] { 0x26, 0x01, 0x00 });
-            if (answer != null && (answer[0] & 0x01) == 0)
+            if (answer != null)
             {
                 string uid = HexConvert.ByteArrayToHexString(answer.Skip(2).Take(8).Reverse().ToArray());
                 tags.Add(uid, new TH_ISO15693_STM_ST25DVxxK(module, uid));
@@ -132,13 +132,13 @@ namespace FEDM.Core
         }
     }
 
+    /// <summary>
+    /// The table's size only bounds how many tags an inventory can report; one tag lies here.
+    /// </summary>
     public class HostModeTable
     {
-        public uint Size { get; private set; }
-
         public void SetSize(uint size)
         {
-            Size = size;
         }
     }
 }
