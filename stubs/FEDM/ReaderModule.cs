@@ -11,6 +11,11 @@ namespace FEDM.Core
 {
     public class ReaderModule
     {
+        /// <summary>
+        /// The reader's status when no tag answers.
+        /// </summary>
+        internal const int NoTransponder = 0x01;
+
         public ReaderModule()
         {
             IPort = new ReaderPort();
@@ -103,7 +108,6 @@ namespace FEDM.Core
 
     public class ReaderCommands
     {
-        private const int NoTransponder = 0x01;
         private readonly ReaderModule module;
 
         internal ReaderCommands(ReaderModule module)
@@ -124,7 +128,7 @@ namespace FEDM.Core
             if (answer == null)
             {
                 response = "";
-                return NoTransponder;
+                return ReaderModule.NoTransponder;
             }
             int length = (answer[0] & 0x01) != 0 ? 4 : responseBits / 8;
             response = HexConvert.ByteArrayToHexString(answer.Take(length).ToArray());

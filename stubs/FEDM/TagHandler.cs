@@ -21,7 +21,6 @@ namespace FEDM.Core.TagHandler
 
     public class TH_ISO15693_STM_ST25DVxxK : TH_Base
     {
-        private const int NoTransponder = 0x01;
         private const int IsoError = 0x95;
 
         internal TH_ISO15693_STM_ST25DVxxK(ReaderModule module, string uid) : base(module, uid)
@@ -43,7 +42,7 @@ namespace FEDM.Core.TagHandler
             data = new byte[0];
             if (answer == null)
             {
-                return NoTransponder;
+                return ReaderModule.NoTransponder;
             }
             if ((answer[0] & 0x01) != 0)
             {
