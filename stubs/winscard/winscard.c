@@ -124,6 +124,7 @@ int32_t SCardConnectA(int32_t hContext, const char *szReader, int32_t dwShareMod
     int length, listed = 0;
 
     (void)dwPreferredProtocols;
+    *phCard = 0;
     if (!valid_context(hContext))
         return SCARD_E_INVALID_HANDLE;
     length = reader_list(list, sizeof list);

@@ -55,6 +55,11 @@ namespace OBLAREN.Tests
             NFCReader reader = new NFCReader(JobTests.Omnikey);
             Assert.Equal(0, reader.ConnectReader());
             Assert.Throws<Exception>(() => reader.Inventory());
+            Assert.Throws<Exception>(() => reader.Inventory());
+
+            Tag.Write();
+            Assert.Equal(0, reader.Inventory());
+            Assert.Equal(Tag.Uid, reader.TagSerialNumber);
         }
 
         [Fact]
