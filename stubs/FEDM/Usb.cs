@@ -1,8 +1,11 @@
 // Stand-in for FEIG's reader SDK: the USB scan (FEDM.Core) and USB events (OBID). The readers
-// attached are the device IDs listed in FEIG_USB_READERS, separated by ';'.
+// attached are the device IDs listed in FEIG_USB_READERS, separated by ';'; the list is watched
+// while the process runs, so changing it plugs readers in or out.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using FEDM.Core;
 
 namespace FEDM.Core
 {
@@ -50,15 +53,49 @@ namespace OBID
     }
 
     /// <summary>
-    /// Keeps the listeners; no reader is hot-plugged here, so none is ever called.
+    /// From the first listener on, a timer compares the attached device IDs every 100 ms with
+    /// those seen before and tells the listeners of each reader plugged in or out.
     /// </summary>
     public class FeUsb
     {
-        private readonly List<(int DeviceHdl, FeUsbListener Listener, int EventCode)> listeners = new List<(int, FeUsbListener, int)>();
+        private static readonly List<(FeUsbListener Listener, int EventCode)> listeners = new List<(FeUsbListener, int)>();
+        private static List<long> seen;
+        private static Timer timer;
 
         public void AddEventListener(int deviceHdl, FeUsbListener listener, int eventCode)
         {
-            listeners.Add((deviceHdl, listener, eventCode));
+            lock (listeners)
+            {
+                if (!listeners.Contains((listener, eventCode)))
+                {
+                    listeners.Add((listener, eventCode));
+                }
+                if (timer == null)
+                {
+                    seen = UsbManager.AttachedDeviceIDs();
+                    timer = new Timer(_ => Watch(), null, 100, 100);
+                }
+            }
+        }
+
+        private static void Watch()
+        {
+            lock (listeners)
+            {
+                List<long> attached = UsbManager.AttachedDeviceIDs();
+                foreach (var (listener, eventCode) in listeners)
+                {
+                    if (eventCode == (int)FeUsbEventCode.ReaderConnect)
+                    {
+                        attached.Except(seen).ToList().ForEach(id => listener.OnConnectReader(0, id));
+                    }
+                    else if (eventCode == (int)FeUsbEventCode.ReaderDisconnect)
+                    {
+                        seen.Except(attached).ToList().ForEach(id => listener.OnDisConnectReader(0, id));
+                    }
+                }
+                seen = attached;
+            }
         }
     }
 }

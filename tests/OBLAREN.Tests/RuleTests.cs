@@ -105,6 +105,39 @@ namespace OBLAREN.Tests
         }
 
         [Fact]
+        public void FeigFindsAReaderPluggedInAfterConnecting()
+        {
+            string readers = Environment.GetEnvironmentVariable("FEIG_USB_READERS");
+            Tag.Write();
+            NFCReader reader = new NFCReader("FEIG 103");
+            Assert.Equal(0, reader.ConnectReader());
+            Assert.Throws<Exception>(() => reader.Inventory());
+            try
+            {
+                Environment.SetEnvironmentVariable("FEIG_USB_READERS", readers + ";103");
+                Assert.True(Retry(() => { try { return reader.Inventory() == 0; } catch (Exception) { return false; } }));
+                Assert.Equal(Tag.Uid, reader.TagSerialNumber);
+
+                Environment.SetEnvironmentVariable("FEIG_USB_READERS", readers);
+                Assert.True(Retry(() => { try { reader.Inventory(); return false; } catch (Exception) { return true; } }));
+                Assert.False(reader.IsConnected());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FEIG_USB_READERS", readers);
+            }
+        }
+
+        static bool Retry(Func<bool> done)
+        {
+            for (int i = 0; i < 50 && !done(); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            return done();
+        }
+
+        [Fact]
         public void FeigMailboxReplyLongerThan28Bytes()
         {
             NFCReader reader = JobTests.Connect(JobTests.Feig);
