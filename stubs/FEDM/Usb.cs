@@ -83,15 +83,17 @@ namespace OBID
             lock (listeners)
             {
                 List<long> attached = UsbManager.AttachedDeviceIDs();
+                List<long> pluggedIn = attached.Except(seen).ToList();
+                List<long> pluggedOut = seen.Except(attached).ToList();
                 foreach (var (listener, eventCode) in listeners)
                 {
                     if (eventCode == (int)FeUsbEventCode.ReaderConnect)
                     {
-                        attached.Except(seen).ToList().ForEach(id => listener.OnConnectReader(0, id));
+                        pluggedIn.ForEach(id => listener.OnConnectReader(0, id));
                     }
                     else if (eventCode == (int)FeUsbEventCode.ReaderDisconnect)
                     {
-                        seen.Except(attached).ToList().ForEach(id => listener.OnDisConnectReader(0, id));
+                        pluggedOut.ForEach(id => listener.OnDisConnectReader(0, id));
                     }
                 }
                 seen = attached;
