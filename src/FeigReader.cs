@@ -67,9 +67,10 @@ namespace OBLAREN
             get { return tagserialnumber; }
             set
             {
-                // The tag handler and frame builder are rebuilt only when the serial changes.
-                // Seeing the same tag again keeps the existing ones.
-                if (tagserialnumber != value)
+                // The tag handler and frame builder are rebuilt when the serial changes, and when
+                // the inventory gave the same tag another handler, as on a reader module
+                // connected anew.
+                if ((tagserialnumber != value) || (NfcTag != ActReader.ITag.GetTagHandler(value)))
                 {
                     tagserialnumber = value;
                     // The cast throws if the inventoried tag's handler is not of this type.
@@ -134,17 +135,27 @@ namespace OBLAREN
         }
 
         /// <summary>
-        /// The reader map is rebuilt on every call, so readers connected earlier are dropped and
-        /// added again from a fresh scan.
+        /// The reader map is rebuilt on every call, so readers connected earlier are disconnected,
+        /// dropped and added again from a fresh scan. The USB listeners are registered once.
         /// </summary>
         private void USBInit()
         {
             long devid = (long)0;
             UsbPort = UsbManager.Instance;
+            if (map != null)
+            {
+                foreach (long id in map.Keys.Cast<long>().ToList())
+                {
+                    RemoveDevice(id);
+                }
+            }
             map = new SortedList();
-            USBHandler = new FeUsb();
-            USBHandler.AddEventListener((int)0, (FeUsbListener)(this), ((int)(FeUsbEventCode.ReaderConnect)));
-            USBHandler.AddEventListener((int)0, (FeUsbListener)(this), ((int)(FeUsbEventCode.ReaderDisconnect)));
+            if (USBHandler == null)
+            {
+                USBHandler = new FeUsb();
+                USBHandler.AddEventListener((int)0, (FeUsbListener)(this), ((int)(FeUsbEventCode.ReaderConnect)));
+                USBHandler.AddEventListener((int)0, (FeUsbListener)(this), ((int)(FeUsbEventCode.ReaderDisconnect)));
+            }
             try
             {
                 // A scan failure is only logged. The loop below still adds whatever the scan list
@@ -304,8 +315,8 @@ namespace OBLAREN
         }
 
         /// <summary>
-        /// The buffer holds 4 bytes per block, so 3 blocks give 12 bytes. On early failure it is
-        /// returned all zeros.
+        /// The buffer holds 4 bytes per block, so 3 blocks give 12 bytes. A failed password or an
+        /// exception returns an empty array.
         /// </summary>
         public byte[] FeigReadBlocks(bool passwordprotected, string password, uint startingblock, uint numberofblocks)
         {
@@ -324,7 +335,7 @@ namespace OBLAREN
                     }
                     if (!PresentPassword(password))
                     {
-                        return data;
+                        return new byte[0];
                     }
                 }
 
@@ -339,7 +350,7 @@ namespace OBLAREN
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
-                return data;
+                return new byte[0];
             }
 
 

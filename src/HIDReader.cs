@@ -81,7 +81,7 @@ namespace OBLAREN
             List<string> readerlist = new List<string>();
             string readername = "";
 
-            retCode = EstablishContext(); // establish context
+            retCode = (hContext == 0) ? EstablishContext() : 0; // establish context, or reuse the one already held
             if (retCode != 0) { return readerlist; }
 
             retCode = NativeMethods.SCardListReaders(hContext, null, null, ref BufLen);
@@ -127,6 +127,7 @@ namespace OBLAREN
         private int ConnectReaderWithCard()
         {
             int dwActiveProtocol = 0;
+            DisconnectReaderWithoutCard(); // a handle still open is closed before it is replaced
             //wait upto 1.5 sec
             for (int i = 0; i < 3; i++)
             {
@@ -142,6 +143,7 @@ namespace OBLAREN
         private int DisconnectReaderWithCard()
         {
             retCode = NativeMethods.SCardDisconnect(hCard, SCardDisposition.Leave);
+            if (retCode == 0) hCard = 0;
             return retCode;
         }
 
@@ -160,6 +162,7 @@ namespace OBLAREN
             if (hCard != 0)
             {
                 retCode = NativeMethods.SCardDisconnect(hCard, SCardDisposition.Leave);
+                if (retCode == 0) hCard = 0;
                 return retCode;
             }
             return 0;
@@ -436,8 +439,8 @@ namespace OBLAREN
         public byte[] HIDReadBlocks(bool passwordprotected, string password, uint startingblock, uint numberofblocks)
         {
             // The buffer is sized at four bytes per block, so a read of 6 blocks gives 24 bytes.
-            // On any failure or exception this zero-filled buffer is returned, so callers cannot
-            // tell a failed read from a tag holding zeros.
+            // On any failure or exception an empty array is returned, as the FEIG tag handler
+            // does, so callers can tell a failed read from a tag holding zeros.
             byte[] blocksdata = new byte[numberofblocks * 4];
 
             try
@@ -450,11 +453,11 @@ namespace OBLAREN
                     if (password == "")
                         password = "0000000000000000";
 
-                    if (!PresentPassword(password)) return blocksdata;
+                    if (!PresentPassword(password)) return new byte[0];
                 }
-                if (Transmode.ReadBlocks(false, startingblock, numberofblocks, ref blocksdata) != 0) return blocksdata;
+                if (Transmode.ReadBlocks(false, startingblock, numberofblocks, ref blocksdata) != 0) return new byte[0];
             }
-            catch (Exception ex) { Console.WriteLine(ex.ToString()); return blocksdata; }
+            catch (Exception ex) { Console.WriteLine(ex.ToString()); return new byte[0]; }
             if (blocksdata == null) { blocksdata = Enumerable.Repeat((byte)0x00, 4).ToArray(); }
             return blocksdata;
         }

@@ -178,7 +178,7 @@ namespace OBLAREN
 			int status = -1;
 			byte[] sendframe = Frame.ToArray();
 			int bytesend = sendframe.Length;
-			int bytereceived = numberofbytesinresponse;
+			int bytereceived = Math.Min(numberofbytesinresponse, Recbuff.Length); //never more than the receive buffer holds
 			Sendframe = BitConverter.ToString(Frame.ToArray()).Replace("-", "");
 
 			if (readersetting)

@@ -267,7 +267,7 @@ namespace OBLAREN
             if (4 == data1.Length)                                                     //4 bytes expected
             {
                 // A first byte other than 0xE1 triggers one reboot and one re-read; a second
-                // mismatch returns -1 without a further retry.
+                // mismatch, or a re-read that returns no block, returns -1 without a further retry.
                 if (0xE1 != data1[0])                                                  //must be an NDEF tag
                 {                                                                      //If failing, reboot and read again
                     Reboot();                                                          //we want to do this once only
@@ -279,7 +279,7 @@ namespace OBLAREN
                     {
                         data1 = hidreader.HIDReadBlocks(false, "", 0, 1);
                     }
-                    if (0xE1 != data1[0])                                             //must be an NDEF tag
+                    if ((4 != data1.Length) || (0xE1 != data1[0]))                    //must be an NDEF tag
                         return ret;
                 }
 
@@ -371,7 +371,7 @@ namespace OBLAREN
                             }
 
                             // The terminator is then expected as the first byte of the next block.
-                            endmarkerfound = (0xFE == dat[0]);
+                            endmarkerfound = (0 < dat.Length) && (0xFE == dat[0]);
                         }
                     }
 
@@ -891,7 +891,8 @@ namespace OBLAREN
             if (4 == data.Length)
             {
                 // A zero length is taken as an unresponsive reader; the reader is rebooted and the
-                // block read once more, and a second zero aborts with -1.
+                // block read once more, and a second zero, or a re-read that returns no block,
+                // aborts with -1.
                 if (data[1] != 0)
                 {
                     ChunkSize = data[1];
@@ -908,7 +909,7 @@ namespace OBLAREN
                         data = hidreader.HIDReadBlocks(passwordprotected, password, start_id, 1);
                     }
 
-                    if (data[1] == 0)
+                    if ((4 != data.Length) || (data[1] == 0))
                         return ret; //deader than dead -> boom
                     else
                     {

@@ -31,17 +31,21 @@ namespace OBLAREN
             {
                 NdefRecord record = NdefRecord.Parse(rawData, currentIndex);
 
-                string zerothAndFirstBits = ((char)record.Payload.GetRawData()[0] + "" + (char)record.Payload.GetRawData()[1]).ToString();
+                // A record that is not a text record has no raw data, and a text record may be
+                // shorter than the identifiers that are compared.
+                byte[] text = record.Payload.GetRawData() ?? new byte[0];
 
-                if ((char)record.Payload.GetRawData()[0] == 80 && (char)record.Payload.GetRawData()[1] == 68)
+                string zerothAndFirstBits = (text.Length < 2) ? "" : ((char)text[0] + "" + (char)text[1]).ToString();
+
+                if (text.Length >= 2 && (char)text[0] == 80 && (char)text[1] == 68)
                 {
                     record.RecordType = NdefRecord.SensusNdefRecordType.ProductDetailsRecord;
                 }
-                else if ((char)record.Payload.GetRawData()[0] == 87 && (char)record.Payload.GetRawData()[1] == 82)
+                else if (text.Length >= 2 && (char)text[0] == 87 && (char)text[1] == 82)
                 {
                     record.RecordType = NdefRecord.SensusNdefRecordType.MeterReadRecord;
                 }
-                else if ((char)record.Payload.GetRawData()[0] == 67 && (char)record.Payload.GetRawData()[1] == 82 && record.Payload.GetRawData()[2] == 67)
+                else if (text.Length >= 3 && (char)text[0] == 67 && (char)text[1] == 82 && text[2] == 67)
                 {
                     record.RecordType = NdefRecord.SensusNdefRecordType.CRCRecord;
                 }

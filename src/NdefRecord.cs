@@ -62,9 +62,10 @@ namespace OBLAREN
                 int payloadLen = rawData[index++];
                 if (sr == false)
                 {
-                    payloadLen += rawData[index++] << 8;
-                    payloadLen += rawData[index++] << 16;
-                    payloadLen += rawData[index++] << 24;
+                    // A long record's four length bytes come most significant first.
+                    payloadLen = (payloadLen << 8) | rawData[index++];
+                    payloadLen = (payloadLen << 8) | rawData[index++];
+                    payloadLen = (payloadLen << 8) | rawData[index++];
                 }
 
                 int idLen = 0;

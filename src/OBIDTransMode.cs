@@ -99,6 +99,11 @@ namespace OBLAREN
                         errcode = -1;
                     }
                 }
+                else
+                {
+                    // A response shorter than expected lacks the fields that callers read.
+                    errcode = -1;
+                }
             }
 
             return errcode;

@@ -63,6 +63,15 @@ namespace OBLAREN.Tests
         }
 
         [Fact]
+        public void InventoryAfterDisconnectFindsTheTag()
+        {
+            NFCReader reader = JobTests.Connect(JobTests.Omnikey);
+            Assert.Equal(0, reader.DisconnectReader());
+            Assert.Equal(0, reader.Inventory());
+            Assert.Equal(Tag.Uid, reader.TagSerialNumber);
+        }
+
+        [Fact]
         public void LogsFailuresOnlyWhenEnabled()
         {
             Tag.Remove();

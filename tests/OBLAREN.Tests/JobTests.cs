@@ -120,6 +120,15 @@ namespace OBLAREN.Tests
             Assert.Equal(Tag.DefaultMessage, reader.Read_Ndef_RawData());
             Assert.Equal(new[] { NdefRecord.SensusNdefRecordType.ProductDetailsRecord, NdefRecord.SensusNdefRecordType.MeterReadRecord, NdefRecord.SensusNdefRecordType.CRCRecord },
                 reader.Read_Ndef_Records().Select(r => r.RecordType));
+
+            // A long record gives its length most significant byte first; a record that is not
+            // text, and a text shorter than an identifier, leave the other records readable.
+            byte[] longChecksum = Tag.Concat(new byte[] { 0x01, 1, 0, 0, 0, (byte)(Tag.Checksum.Length + 3), (byte)'T', 2, (byte)'e', (byte)'n' }, Tag.Checksum);
+            byte[] uri = { 0x11, 1, 2, (byte)'U', 0, (byte)'x' };
+            reader = Connect(readername, Tag.Concat(Tag.Message(Tag.ProductDetails), longChecksum, uri, Tag.Message(new byte[] { (byte)'W' })));
+            Assert.Equal(new[] { true, true, false, true }, reader.Read_Ndef_Records().Select(r => r.Is_Text_Record));
+            Assert.Equal("1A2B", reader.Read_Ndef_ChecksumString());
+            Assert.Equal("PDR001", reader.Read_Ndef_Product_Details_Identifier());
         }
 
         [Theory]
@@ -142,6 +151,15 @@ namespace OBLAREN.Tests
             Assert.Equal(123456u, reader.Read_RMA_VolumeReading(false, ""));
             Assert.Equal(9876543210ul, reader.Read_RMA_LifeTimeTotalizer(false, ""));
             Assert.Equal(3600u, reader.Read_RMA_SecondsTestTotalizerActive(false, ""));
+
+            // An RMA area from block 120 whose length runs past the tag's last block fails to read.
+            byte[] rma = new byte[228];
+            rma[224] = 3;
+            rma[225] = 120;
+            Tag.Write(rma: rma);
+            NFCReader pastEnd = new NFCReader(readername, 120, 127);
+            Assert.Equal(0, pastEnd.ConnectReaderDoInventory());
+            Assert.Null(pastEnd.Read_RMA_RawData(false, ""));
         }
 
         [Theory]

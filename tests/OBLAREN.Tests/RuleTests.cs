@@ -112,15 +112,22 @@ namespace OBLAREN.Tests
             NFCReader reader = new NFCReader("FEIG 103");
             Assert.Equal(0, reader.ConnectReader());
             Assert.Throws<Exception>(() => reader.Inventory());
+            Func<bool> found = () => { try { return reader.Inventory() == 0; } catch (Exception) { return false; } };
             try
             {
                 Environment.SetEnvironmentVariable("FEIG_USB_READERS", readers + ";103");
-                Assert.True(Retry(() => { try { return reader.Inventory() == 0; } catch (Exception) { return false; } }));
+                Assert.True(Retry(found));
                 Assert.Equal(Tag.Uid, reader.TagSerialNumber);
 
                 Environment.SetEnvironmentVariable("FEIG_USB_READERS", readers);
-                Assert.True(Retry(() => { try { reader.Inventory(); return false; } catch (Exception) { return true; } }));
+                Assert.True(Retry(() => !found()));
                 Assert.False(reader.IsConnected());
+
+                // Plugged in again, the same tag is reached through the new reader module.
+                Environment.SetEnvironmentVariable("FEIG_USB_READERS", readers + ";103");
+                Assert.True(Retry(found));
+                byte[] message = { 1, 2, 3 };
+                Assert.Equal(message, reader.SendMailboxMessage(message, TimeSpan.FromSeconds(2)));
             }
             finally
             {
