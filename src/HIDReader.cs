@@ -127,7 +127,6 @@ namespace OBLAREN
         private int ConnectReaderWithCard()
         {
             int dwActiveProtocol = 0;
-            DisconnectReaderWithoutCard(); // a handle still open is closed before it is replaced
             //wait upto 1.5 sec
             for (int i = 0; i < 3; i++)
             {
@@ -195,6 +194,7 @@ namespace OBLAREN
             }
             else
             {
+                DisconnectReaderWithoutCard(); // a handle still open is closed before it is replaced
                 retCode = ConnectReaderWithCard();
                 if (retCode != 0)
                 {
