@@ -331,7 +331,7 @@ namespace OBLAREN
                     if (password == "")
                     {
                         // 16 hex digits, which is 8 bytes of zeros.
-                        password = "0000000000000000"; // NA2WVersions 1 & 2 use a constant state table memory with NULL passwords
+                        password = ST25Def.defaultpass; // NA2WVersions 1 & 2 use a constant state table memory with NULL passwords
                     }
                     if (!PresentPassword(password))
                     {
@@ -368,7 +368,7 @@ namespace OBLAREN
             try
             {
                 // The password always goes to password number 1.
-                if (Transmode.PresentPassword((byte)1, password) == 0)
+                if (Transmode.PresentPassword((byte)ST25Def.Password.RFPassword1, password) == 0)
                 {
                     return true;
                 }
@@ -392,7 +392,7 @@ namespace OBLAREN
             byte TagSysInfoDynCfg = 0;
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            while ((errcode = Transmode.ManageGPO(0x80)) != 0 && sw.ElapsedMilliseconds < 1000)
+            while ((errcode = Transmode.ManageGPO(ST25Def.GPO_RF_Interrupt)) != 0 && sw.ElapsedMilliseconds < 1000)
             {
             }
             if (sw.ElapsedMilliseconds >= 1000)
@@ -405,8 +405,8 @@ namespace OBLAREN
                 sw.Stop();
                 sw.Reset();
                 sw.Start();
-                while ((errcode = Transmode.ReadDynamicConfig(false, 0x02, ref TagSysInfoDynCfg)) != 0
-                && (TagSysInfoDynCfg & 0x08) == 0 && (TagSysInfoDynCfg & 0x04) == 0
+                while ((errcode = Transmode.ReadDynamicConfig(false, ST25Def.EH_Ctrl_Dyn, ref TagSysInfoDynCfg)) != 0
+                && (TagSysInfoDynCfg & ST25Def.Flags_Vcc_ON) == 0 && (TagSysInfoDynCfg & ST25Def.Flags_Field_ON) == 0
                 && sw.ElapsedMilliseconds < 1000)
                 {
                 }
@@ -489,8 +489,8 @@ namespace OBLAREN
                 sw.Stop();
                 sw.Reset();
                 sw.Start();
-                while ((errcode = Transmode.ReadDynamicConfig(false, 0x0D, ref TagHMStatus)) != 0
-                && (TagHMStatus & 0x04) != 0
+                while ((errcode = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref TagHMStatus)) != 0
+                && (TagHMStatus & ST25Def.Flags_RF_Put_MSG) != 0
                 && sw.ElapsedMilliseconds < 1000)
                 {
                 }
@@ -522,15 +522,15 @@ namespace OBLAREN
                     // Bit 0x01 of register 0x0D must be set before the mailbox is used. If it is
                     // not, or the read fails, the chip is woken and the register is re-read until
                     // a read succeeds, for at most 1 s.
-                    if ((errcode = Transmode.ReadDynamicConfig(false, 0x0D, ref TagHMStatus)) != 0
-                    || (TagHMStatus & 0x01) == 0)
+                    if ((errcode = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref TagHMStatus)) != 0
+                    || (TagHMStatus & ST25Def.Flags_MB_EN) == 0)
                     {
                         if (WakeupChip())
                         {
                             sw.Start();
                             do
                             {
-                                errcode = Transmode.ReadDynamicConfig(false, 0x0D, ref TagHMStatus);
+                                errcode = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref TagHMStatus);
                                 if (sw.ElapsedMilliseconds >= 1000)
                                 {
                                     sw.Stop();
@@ -546,11 +546,11 @@ namespace OBLAREN
                             return false;
                         }
                     }
-                    if ((TagHMStatus & 0x01) != 0)
+                    if ((TagHMStatus & ST25Def.Flags_MB_EN) != 0)
                     {
                         // A message already waiting (bit 0x02) is read into recvmsg before
                         // writing. A reply found later overwrites it.
-                        if ((TagHMStatus & 0x02) != 0)
+                        if ((TagHMStatus & ST25Def.Flags_HOST_Put_MSG) != 0)
                         {
                             if (!ReadMsg(ref recvmsg))
                             {
@@ -567,8 +567,8 @@ namespace OBLAREN
                         do
                         {
                             Thread.Sleep(5);
-                            errcode = Transmode.ReadDynamicConfig(false, 0x0D, ref TagHMStatus);
-                            if ((TagHMStatus & 0x02) != 0)
+                            errcode = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref TagHMStatus);
+                            if ((TagHMStatus & ST25Def.Flags_HOST_Put_MSG) != 0)
                             {
                                 if (ReadMsg(ref recvmsg))
                                 {
@@ -603,16 +603,16 @@ namespace OBLAREN
                 sw.Start();
                 do
                 {
-                    if ((errcode = Transmode.ReadDynamicConfig(false, 0x0D, ref TagHMStatus)) != 0
-                    || (TagHMStatus & 0x01) == 0)
+                    if ((errcode = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref TagHMStatus)) != 0
+                    || (TagHMStatus & ST25Def.Flags_MB_EN) == 0)
                     {
                         break;
                     }
-                    if ((TagHMStatus & 0x01) != 0)
+                    if ((TagHMStatus & ST25Def.Flags_MB_EN) != 0)
                     {
                         Thread.Sleep(5);
-                        Transmode.ReadDynamicConfig(false, 0x0D, ref TagHMStatus);
-                        if ((TagHMStatus & 0x02) != 0)
+                        Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref TagHMStatus);
+                        if ((TagHMStatus & ST25Def.Flags_HOST_Put_MSG) != 0)
                         {
                             if (ReadMsg(ref recvmsg))
                             {

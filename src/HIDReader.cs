@@ -451,7 +451,7 @@ namespace OBLAREN
                 if ((startingblock == RMA_Start_Block) && passwordprotected)
                 {
                     if (password == "")
-                        password = "0000000000000000";
+                        password = ST25Def.defaultpass;
 
                     if (!PresentPassword(password)) return new byte[0];
                 }
@@ -466,7 +466,7 @@ namespace OBLAREN
             try
             {
                 // The password is always presented with index 1.
-                if (Transmode.PresentPassword(1, password) == 0)
+                if (Transmode.PresentPassword((byte)ST25Def.Password.RFPassword1, password) == 0)
                 {
                     return true;
                 }
@@ -487,7 +487,7 @@ namespace OBLAREN
             // out still counts as a failure.
             while (true)
             {
-                ret = Transmode.ManageGPO(0x80); //change GPO
+                ret = Transmode.ManageGPO(ST25Def.GPO_RF_Interrupt); //change GPO
                 if (stopwatch.ElapsedMilliseconds >= 1000) { stopwatch.Stop(); return false; }
                 if (ret == 0) break;
             }
@@ -498,11 +498,11 @@ namespace OBLAREN
             
             while (true)
             {
-                ret = Transmode.ReadDynamicConfig(false, 0x02, ref dynamicconfig); //wait for RF/Host connection
+                ret = Transmode.ReadDynamicConfig(false, ST25Def.EH_Ctrl_Dyn, ref dynamicconfig); //wait for RF/Host connection
                 if (stopwatch.ElapsedMilliseconds >= 1000) { stopwatch.Stop(); return false; }
                 // The loop also ends on status bit 0x08 or 0x04, even if the read itself did not
                 // report success.
-                if ((ret == 0) || ((dynamicconfig & 0x08) > 0) || ((dynamicconfig & 0x04) > 0)) break;
+                if ((ret == 0) || ((dynamicconfig & ST25Def.Flags_Vcc_ON) > 0) || ((dynamicconfig & ST25Def.Flags_Field_ON) > 0)) break;
             }
             
             stopwatch.Stop();
@@ -569,11 +569,11 @@ namespace OBLAREN
             stopwatch.Start();
             while (true)
             {
-                ret = Transmode.ReadDynamicConfig(false, 0x0D, ref dynamicconfig); //Loop until CRC is calculated
+                ret = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref dynamicconfig); //Loop until CRC is calculated
                 if (stopwatch.ElapsedMilliseconds >= 1000) { stopwatch.Stop(); return false; }
                 // The wait ends when the read succeeds or when bit 0x04 of register 0x0D clears,
                 // whichever comes first. Each wait is bounded at one second.
-                if ((ret == 0) || ((dynamicconfig & 0x04) == 0)) break;
+                if ((ret == 0) || ((dynamicconfig & ST25Def.Flags_RF_Put_MSG) == 0)) break;
             }
             stopwatch.Stop();
             stopwatch.Reset();
@@ -592,8 +592,8 @@ namespace OBLAREN
                 if (message.Length <= 256)
                 {
                     //check if RF is busy
-                    ret = Transmode.ReadDynamicConfig(false, 0x0D, ref dynamicconfig); //0x07 - 0x0D Register Modification to wait max 1sec for 256byte msg 2s, for 40 byte msg
-                    if ((ret != 0) || ((dynamicconfig & 0x01) == 0)) //RF idle?
+                    ret = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref dynamicconfig); //0x07 - 0x0D Register Modification to wait max 1sec for 256byte msg 2s, for 40 byte msg
+                    if ((ret != 0) || ((dynamicconfig & ST25Def.Flags_MB_EN) == 0)) //RF idle?
                     //1. wake-up the chip - change to RF -> wait till mailbox disabled in config register -> activate RF by default, disconnect?
                     {
                         // Wake-up and the following register poll each have their own one-second
@@ -603,7 +603,7 @@ namespace OBLAREN
                         stopwatch.Start();
                         do
                         {
-                            ret = Transmode.ReadDynamicConfig(false, 0x0D, ref dynamicconfig);
+                            ret = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref dynamicconfig);
                             if (stopwatch.ElapsedMilliseconds >= 1000)
                                 goto exit;
                         } while (ret != 0); //waiting for the flag "disable"
@@ -613,12 +613,12 @@ namespace OBLAREN
 
                     // If the flag is still clear after wake-up, nothing is written and the method
                     // returns false.
-                    if ((dynamicconfig & 0x01) > 0) //and host mode not active?
+                    if ((dynamicconfig & ST25Def.Flags_MB_EN) > 0) //and host mode not active?
                     //2. check RXRead and read if some message to be read - read the mail
                     {
                         // A reply already waiting is read before writing, so recvmsg may be
                         // overwritten by the response to the new message.
-                        if ((dynamicconfig & 0x02) > 0)
+                        if ((dynamicconfig & ST25Def.Flags_HOST_Put_MSG) > 0)
                             if (!ReadMsg(ref recvmsg))
                                 goto exit;
 
@@ -632,10 +632,10 @@ namespace OBLAREN
                         do
                         {
                             Thread.Sleep(5);
-                            ret = Transmode.ReadDynamicConfig(false, 0x0D, ref dynamicconfig);
+                            ret = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref dynamicconfig);
                             // The flag is tested even when the read failed, so it may come from an
                             // earlier successful read.
-                            if ((dynamicconfig & 0x02) > 0)
+                            if ((dynamicconfig & ST25Def.Flags_HOST_Put_MSG) > 0)
                             {
                                 if (ReadMsg(ref recvmsg))
                                     return true;
@@ -663,18 +663,18 @@ namespace OBLAREN
                 stopwatch.Start();
                 do
                 {
-                    ret = Transmode.ReadDynamicConfig(false, 0x0D, ref dynamicconfig);
+                    ret = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref dynamicconfig);
                     // A failed read or a clear 0x01 flag ends the wait at once instead of retrying
                     // until the timeout.
-                    if ((ret != 0) || ((dynamicconfig & 0x01) == 0)) goto exit; //RF busy -> return false
+                    if ((ret != 0) || ((dynamicconfig & ST25Def.Flags_MB_EN) == 0)) goto exit; //RF busy -> return false
 
-                    if ((dynamicconfig & 0x01) > 0) //and host mode not active?
+                    if ((dynamicconfig & ST25Def.Flags_MB_EN) > 0) //and host mode not active?
                     {
                         Thread.Sleep(5);
                         // The register is read a second time after a 5 ms pause. The 0x02 test
                         // uses that newer value.
-                        ret = Transmode.ReadDynamicConfig(false, 0x0D, ref dynamicconfig);
-                        if ((dynamicconfig & 0x02) > 0)
+                        ret = Transmode.ReadDynamicConfig(false, ST25Def.MB_Ctrl_Dyn, ref dynamicconfig);
+                        if ((dynamicconfig & ST25Def.Flags_HOST_Put_MSG) > 0)
                         {
                             if (ReadMsg(ref recvmsg))
                                 return true;

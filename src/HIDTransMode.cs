@@ -142,10 +142,10 @@ namespace OBLAREN
 			//0-> Short timeout value(0) or programed timeout value(!0)
 			Ret[1] = 0; //RF off delay
 			//2-> User defined (3 bytes)
-			Ret[2] = 0; //timeout in uS
-			Ret[3] = 0; //timeout in uS
-			Ret[4] = 0xFF;
-			Ret[5] = 0xFF;
+			Ret[2] = Timeout_in_uS_byte4; //timeout in uS
+			Ret[3] = Timeout_in_uS_byte3; //timeout in uS
+			Ret[4] = Timeout_in_uS_byte2;
+			Ret[5] = Timeout_in_uS_byte1;
 			return Ret;
 		}
 
@@ -157,15 +157,15 @@ namespace OBLAREN
 			//Bit 2,3 - Sub-carrier Frame Speed Selection
 			//Bit 4,5 - Data Rate Selection
 			//Bit 6,7,8 - Reserved for Future Uses 
-			if (command == 0x01)
+			if (command == ST25Def.Inventory_CMD)
 				addressedmode = 0x26;
 			else
 				addressedmode = 0x22;
 			Frame.Add(addressedmode);
 			Frame.Add(command);//ISO (0x1, 0x23,0xC3, 0x2B)
-			if (command == 0x01)
+			if (command == ST25Def.Inventory_CMD)
 				return;
-			if (command != 0x01 && command != 0x23 && command != 0xC3 && command != 0x2B)
+			if (command != ST25Def.Inventory_CMD && command != ST25Def.Read_Multiple_Blocks_CMD && command != ST25Def.Fast_Read_Multiple_Blocks_CMD && command != ST25Def.Get_System_Info_CMD)
 				Frame.Add(0x02);
 			byte[] idbyte = HexConvert.HexStringToByteArray(TagUID);
 			Array.Reverse(idbyte);
@@ -439,7 +439,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(0x01); //ISO15693-CMD
+			AddGenericSTFrame(ST25Def.Inventory_CMD); //ISO15693-CMD
 			Frame.Add(0x00); //maks slot?
 			Frame[LCposition_in_Frame] = 0x0D; //LC
 			Frame.Add(0x00);
@@ -465,7 +465,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(0x2B); //ISO15693-CMD
+			AddGenericSTFrame(ST25Def.Get_System_Info_CMD); //ISO15693-CMD
 			Frame[LCposition_in_Frame] = 0x14; //LC
 			Frame.Add(0x00);
 			int status = SendReceiveFrame(false, numberofbytesinreaderresponse);
@@ -483,7 +483,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(fastmode ? (byte)0xC3 : (byte)0x23); //ISO15693-CMD
+			AddGenericSTFrame(fastmode ? ST25Def.Fast_Read_Multiple_Blocks_CMD : ST25Def.Read_Multiple_Blocks_CMD); //ISO15693-CMD
 			Frame.Add((byte)startingblock);
 			Frame.Add((byte)(numberofblocks - 1));
 			Frame[LCposition_in_Frame] = 0x16; //LC
@@ -503,7 +503,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(0xA9); //ISO15693-CMD
+			AddGenericSTFrame(ST25Def.Manage_GPO_CMD); //ISO15693-CMD
 			Frame.Add(GPOvalue);
 			Frame[LCposition_in_Frame] = 0x16; //LC
 			Frame.Add(0x00);
@@ -518,7 +518,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(0xB3); //ISO15693-CMD
+			AddGenericSTFrame(ST25Def.Present_Password_CMD); //ISO15693-CMD
 			Frame.Add(passwordnumber);
 			byte[] pwbyte = HexConvert.HexStringToByteArray(password);
 			Array.Reverse(pwbyte);
@@ -537,7 +537,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(0xB1); //ISO15693-CMD
+			AddGenericSTFrame(ST25Def.Write_Password_CMD); //ISO15693-CMD
 			Frame.Add(passwordnumber);
 			byte[] pwbyte = HexConvert.HexStringToByteArray(password);
 			Array.Reverse(pwbyte);
@@ -556,7 +556,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(fastmode ? (byte)0xCA : (byte)0xAA); //ISO15693-CMD
+			AddGenericSTFrame(fastmode ? ST25Def.Fast_Write_Mailbox_CMD : ST25Def.Write_Mailbox_CMD); //ISO15693-CMD
 			Frame.Add((byte)(message.Length - 1));
 			for (int i = 0; i < message.Length; i++)
 				Frame.Add(message[i]);
@@ -573,7 +573,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(fastmode ? (byte)0xCB : (byte)0xAB); //ISO15693-CMD
+			AddGenericSTFrame(fastmode ? ST25Def.Fast_Read_Mailbox_Length_CMD : ST25Def.Read_Mailbox_Length_CMD); //ISO15693-CMD
 			Frame[LCposition_in_Frame] = 0x15; //LC
 			Frame.Add(0x00);
 			int status = SendReceiveFrame(false, numberofbytesinreaderresponse);
@@ -591,7 +591,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(fastmode ? (byte)0xCC : (byte)0xAC); //ISO15693-CMD
+			AddGenericSTFrame(fastmode ? ST25Def.Fast_Read_Mailbox_CMD : ST25Def.Read_Mailbox_CMD); //ISO15693-CMD
 			Frame.Add(pointer);
 			Frame.Add(length);
 			Frame[LCposition_in_Frame] = 0x17; //LC
@@ -612,7 +612,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(fastmode ? (byte)0xCD : (byte)0xAD); //ISO15693-CMD
+			AddGenericSTFrame(fastmode ? ST25Def.Fast_Read_Dyn_Config_CMD : ST25Def.Read_Dyn_Config_CMD); //ISO15693-CMD
 			Frame.Add(pointer);
 			Frame[LCposition_in_Frame] = 0x16; //LC
 			Frame.Add(0x00);
@@ -631,7 +631,7 @@ namespace OBLAREN
 			StartHIDFrame(INS_Transparent_Mode, P2_Transceive);
 			Frame.Add(0x00);
 			Frame.AddRange(Transceive_Header());
-			AddGenericSTFrame(fastmode ? (byte)0xCE : (byte)0xAE); //ISO15693-CMD
+			AddGenericSTFrame(fastmode ? ST25Def.Fast_Write_Dyn_Config_CMD : ST25Def.Write_Dyn_Config_CMD); //ISO15693-CMD
 			Frame.Add(pointer);
 			Frame.Add(data);
 			Frame[LCposition_in_Frame] = 0x17; //LC

@@ -56,7 +56,7 @@ namespace OBLAREN
             Frame.Add(command);
 
             // add command & address fields
-            if (command != 0x2B)
+            if (command != ST25Def.Get_System_Info_CMD)
             {
                 Frame.Add(0x02); // manufacturer code ST
             }
@@ -115,9 +115,9 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 17;
 
-            StartFEIGFrame(0x01, numberofbytesinresponse);
+            StartFEIGFrame(Options_ReadRequest, numberofbytesinresponse);
 
-            AddGenericSTFrame(0x2B);
+            AddGenericSTFrame(ST25Def.Get_System_Info_CMD);
 
             int errcode = SendReceiveFrame(numberofbytesinresponse);
 
@@ -135,9 +135,9 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 3;
 
-            StartFEIGFrame(0x02, numberofbytesinresponse);
+            StartFEIGFrame(Options_WriteRequest, numberofbytesinresponse);
 
-            AddGenericSTFrame(0xA9);
+            AddGenericSTFrame(ST25Def.Manage_GPO_CMD);
 
             Frame.Add(GPOvalue);
 
@@ -148,9 +148,9 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 3;
 
-            StartFEIGFrame(0x02, numberofbytesinresponse);
+            StartFEIGFrame(Options_WriteRequest, numberofbytesinresponse);
 
-            AddGenericSTFrame(0xB3);
+            AddGenericSTFrame(ST25Def.Present_Password_CMD);
 
             Frame.Add(passwordnumber);
 
@@ -168,9 +168,9 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 3;
 
-            StartFEIGFrame(0x02, numberofbytesinresponse);
+            StartFEIGFrame(Options_WriteRequest, numberofbytesinresponse);
 
-            AddGenericSTFrame(0xB1);
+            AddGenericSTFrame(ST25Def.Write_Password_CMD);
 
             Frame.Add(passwordnumber);
 
@@ -186,17 +186,17 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 3;
 
-            StartFEIGFrame(0x02, numberofbytesinresponse);
+            StartFEIGFrame(Options_WriteRequest, numberofbytesinresponse);
 
             byte chpwrite;
 
             if (!fastmode)
             {
-                chpwrite = 0xAA;
+                chpwrite = ST25Def.Write_Mailbox_CMD;
             }
             else
             {
-                chpwrite = 0xCA;
+                chpwrite = ST25Def.Fast_Write_Mailbox_CMD;
             }
 
             AddGenericSTFrame(chpwrite);
@@ -212,17 +212,17 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 4;
 
-            StartFEIGFrame(0x01, numberofbytesinresponse);
+            StartFEIGFrame(Options_ReadRequest, numberofbytesinresponse);
 
             byte chprmbl;
 
             if (!fastmode)
             {
-                chprmbl = 0xAB;
+                chprmbl = ST25Def.Read_Mailbox_Length_CMD;
             }
             else
             {
-                chprmbl = 0xCB;
+                chprmbl = ST25Def.Fast_Read_Mailbox_Length_CMD;
             }
             AddGenericSTFrame(chprmbl);
 
@@ -240,17 +240,17 @@ namespace OBLAREN
             // The response is the data plus the status byte, one header byte and 2 CRC bytes.
             int numberofbytesinresponse = length + 4;
 
-            StartFEIGFrame(0x01, numberofbytesinresponse);
+            StartFEIGFrame(Options_ReadRequest, numberofbytesinresponse);
 
             byte chprm;
 
             if (!fastmode)
             {
-                chprm = 0xAC;
+                chprm = ST25Def.Read_Mailbox_CMD;
             }
             else
             {
-                chprm = 0xCC;
+                chprm = ST25Def.Fast_Read_Mailbox_CMD;
             }
 
             AddGenericSTFrame(chprm);
@@ -274,17 +274,17 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 4;
 
-            StartFEIGFrame(0x01, numberofbytesinresponse);
+            StartFEIGFrame(Options_ReadRequest, numberofbytesinresponse);
 
             byte chprdc;
 
             if (!fastmode)
             {
-                chprdc = 0xAD;
+                chprdc = ST25Def.Read_Dyn_Config_CMD;
             }
             else
             {
-                chprdc = 0xCD;
+                chprdc = ST25Def.Fast_Read_Dyn_Config_CMD;
             }
 
             AddGenericSTFrame(chprdc);
@@ -305,17 +305,17 @@ namespace OBLAREN
         {
             int numberofbytesinresponse = 3;
 
-            StartFEIGFrame(0x02, numberofbytesinresponse);
+            StartFEIGFrame(Options_WriteRequest, numberofbytesinresponse);
 
             byte chpdc;
 
             if (!fastmode)
             {
-                chpdc = 0xAE;
+                chpdc = ST25Def.Write_Dyn_Config_CMD;
             }
             else
             {
-                chpdc = 0xCE;
+                chpdc = ST25Def.Fast_Write_Dyn_Config_CMD;
             }
 
             AddGenericSTFrame(chpdc);
