@@ -140,7 +140,7 @@ namespace OBLAREN
         /// </summary>
         private void USBInit()
         {
-            long devid = (long)0;
+            long devid = 0;
             UsbPort = UsbManager.Instance;
             if (map != null)
             {
@@ -153,14 +153,14 @@ namespace OBLAREN
             if (USBHandler == null)
             {
                 USBHandler = new FeUsb();
-                USBHandler.AddEventListener((int)0, (FeUsbListener)(this), ((int)(FeUsbEventCode.ReaderConnect)));
-                USBHandler.AddEventListener((int)0, (FeUsbListener)(this), ((int)(FeUsbEventCode.ReaderDisconnect)));
+                USBHandler.AddEventListener(0, this, (int)FeUsbEventCode.ReaderConnect);
+                USBHandler.AddEventListener(0, this, (int)FeUsbEventCode.ReaderDisconnect);
             }
             try
             {
                 // A scan failure is only logged. The loop below still adds whatever the scan list
                 // holds.
-                UsbPort.Scan((uint)15);
+                UsbPort.Scan(15);
             }
             catch (Exception e)
             {
@@ -211,7 +211,7 @@ namespace OBLAREN
             {
                 // ID 0 is never removed. If the ID is not in the map, GetByIndex(-1) throws and
                 // the outer catch logs it.
-                if (DeviceID != (long)0)
+                if (DeviceID != 0)
                 {
                     ReaderModule ActReader;
 
@@ -226,12 +226,12 @@ namespace OBLAREN
                             ActReader.IPort.DisConnect();
                         }
                         //here we will do a scan to keep the current readers in the scan list active.
-                        UsbPort.Scan((uint)15);
+                        UsbPort.Scan(15);
                     }
                     catch (FeException ex)
                     {
                         Console.WriteLine("Error {0}: {1}\n", ex.ErrorCode, ErrorCode.GetErrorText(ex.ErrorCode));
-                        if (ex.StatusCode != (int)0)
+                        if (ex.StatusCode != 0)
                         {
                             Console.WriteLine("Status {0}: {1}\n", ex.StatusCode, ex.StatusText);
                         }
@@ -267,8 +267,8 @@ namespace OBLAREN
             try
             {
                 // The host-mode table is sized for up to 25 tags per inventory.
-                ActReader.IHmTable.SetSize((uint)25);
-                tagList = ActReader.ITag.Inventory(true, (byte)0, (byte)1);
+                ActReader.IHmTable.SetSize(25);
+                tagList = ActReader.ITag.Inventory(true, 0, 1);
 
                 serialNumbers = new string[tagList.Count];
                 if (tagList.Count > 0)

@@ -450,7 +450,7 @@ namespace OBLAREN
 				{
 					byte[] revfuid = new byte[8];
 					for (int i = LCposition_in_Frame; i < Frame.Count - numberofbytesaddedbyHID; i++)
-						revfuid[i - LCposition_in_Frame] = (byte)Frame.ElementAt(i);
+						revfuid[i - LCposition_in_Frame] = Frame.ElementAt(i);
 					taglist.Add(HexConvert.ByteArrayToHexString(revfuid.Reverse().ToArray()));
 				}
 			}
@@ -471,8 +471,8 @@ namespace OBLAREN
 			int status = SendReceiveFrame(false, numberofbytesinreaderresponse);
 			if (status == 0)
 			{
-				BlockSize = (byte)Frame.ElementAt(15);
-				Num_Blocks = (byte)Frame.ElementAt(14);
+				BlockSize = Frame.ElementAt(15);
+				Num_Blocks = Frame.ElementAt(14);
 			}
 			return status;
 		}
@@ -492,7 +492,7 @@ namespace OBLAREN
 			if (status == 0)
 			{
 				for (int i = LCposition_in_Frame - 1; i < Frame.Count - numberofbytesaddedbyHID; i++)
-					data[i - (LCposition_in_Frame - 1)] = (byte)Frame.ElementAt(i);
+					data[i - (LCposition_in_Frame - 1)] = Frame.ElementAt(i);
 			}
 			return status;
 		}
@@ -579,7 +579,7 @@ namespace OBLAREN
 			int status = SendReceiveFrame(false, numberofbytesinreaderresponse);
 			if (status == 0)
 			{
-				length = (byte)Frame.ElementAt(LCposition_in_Frame - 1);
+				length = Frame.ElementAt(LCposition_in_Frame - 1);
 			}
 			return status;
 		}
@@ -600,7 +600,7 @@ namespace OBLAREN
 			if (status == 0)
 			{
 				for (int i = LCposition_in_Frame - 1; i < Frame.Count - numberofbytesaddedbyHID; i++)
-					data[i - (LCposition_in_Frame - 1)] = (byte)Frame.ElementAt(i);
+					data[i - (LCposition_in_Frame - 1)] = Frame.ElementAt(i);
 			}
 			return status;
 		}
@@ -619,7 +619,7 @@ namespace OBLAREN
 			int status = SendReceiveFrame(false, numberofbytesinreaderresponse);
 			if (status == 0)
 			{
-				data = (byte)Frame.ElementAt(LCposition_in_Frame - 1);
+				data = Frame.ElementAt(LCposition_in_Frame - 1);
 			}
 			return status;
 		}

@@ -35,17 +35,15 @@ namespace OBLAREN
                 // shorter than the identifiers that are compared.
                 byte[] text = record.Payload.GetRawData() ?? new byte[0];
 
-                string zerothAndFirstBits = (text.Length < 2) ? "" : ((char)text[0] + "" + (char)text[1]).ToString();
-
-                if (text.Length >= 2 && (char)text[0] == 80 && (char)text[1] == 68)
+                if (text.Length >= 2 && text[0] == 'P' && text[1] == 'D')
                 {
                     record.RecordType = NdefRecord.SensusNdefRecordType.ProductDetailsRecord;
                 }
-                else if (text.Length >= 2 && (char)text[0] == 87 && (char)text[1] == 82)
+                else if (text.Length >= 2 && text[0] == 'W' && text[1] == 'R')
                 {
                     record.RecordType = NdefRecord.SensusNdefRecordType.MeterReadRecord;
                 }
-                else if (text.Length >= 3 && (char)text[0] == 67 && (char)text[1] == 82 && text[2] == 67)
+                else if (text.Length >= 3 && text[0] == 'C' && text[1] == 'R' && text[2] == 'C')
                 {
                     record.RecordType = NdefRecord.SensusNdefRecordType.CRCRecord;
                 }

@@ -229,10 +229,10 @@ namespace OBLAREN
             // Byte 5 packs slots 2 and 3 the same way as byte 4.
             Alarm_Slot_2_Definition = (byte)((alarm_info[Alarm_Defintion_Slot_32_Index]) & 0x0f);
             Alarm_Slot_3_Definition = (byte)(((alarm_info[Alarm_Defintion_Slot_32_Index]) & 0xf0) >> 4);
-            User_Defined_Alarm_Slot_0_ID = (byte)alarm_info[Alarm_ID_Slot_0_Index];
-            User_Defined_Alarm_Slot_1_ID = (byte)alarm_info[Alarm_ID_Slot_1_Index];
-            User_Defined_Alarm_Slot_2_ID = (byte)alarm_info[Alarm_ID_Slot_2_Index];
-            User_Defined_Alarm_Slot_3_ID = (byte)alarm_info[Alarm_ID_Slot_3_Index];
+            User_Defined_Alarm_Slot_0_ID = alarm_info[Alarm_ID_Slot_0_Index];
+            User_Defined_Alarm_Slot_1_ID = alarm_info[Alarm_ID_Slot_1_Index];
+            User_Defined_Alarm_Slot_2_ID = alarm_info[Alarm_ID_Slot_2_Index];
+            User_Defined_Alarm_Slot_3_ID = alarm_info[Alarm_ID_Slot_3_Index];
         }
 
         private BitArray bits;
