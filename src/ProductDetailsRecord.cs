@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Sensus;
-using OBID;
-using System.IO.Ports;
 
 namespace OBLAREN
 {
@@ -69,9 +67,9 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> ProductDetailsIdentifier
         {
-            // The getters pass offset*8 as a bit position. The {0x08,0x00} value converts to 8 on
-            // a little-endian host, giving 8 bits per element with Size elements.
-            get { return RawData.ReadMany<byte>(ProductDetailsIdentifierOffset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), ProductDetailsIdentifierSize); }
+            // The getters pass offset*8 as a bit position and 8 bits per element, with Size
+            // elements.
+            get { return RawData.ReadMany<byte>(ProductDetailsIdentifierOffset * 8, sizeof(byte) * 8, ProductDetailsIdentifierSize); }
         }
 
         /// <summary>
@@ -79,7 +77,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> ProductType
         {
-            get { return RawData.ReadMany<byte>(ProductTypeOffset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), ProductTypeSize); }
+            get { return RawData.ReadMany<byte>(ProductTypeOffset * 8, sizeof(byte) * 8, ProductTypeSize); }
         }
 
         /// <summary>
@@ -87,7 +85,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> ProductTypeVersion
         {
-            get { return RawData.ReadMany<byte>(ProductTypeVersionOffset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), ProductTypeVersionSize); }
+            get { return RawData.ReadMany<byte>(ProductTypeVersionOffset * 8, sizeof(byte) * 8, ProductTypeVersionSize); }
         }
 
         /// <summary>
@@ -95,7 +93,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> ID1
         {
-            get { return RawData.ReadMany<byte>(ID1Offset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), ID1Size); }
+            get { return RawData.ReadMany<byte>(ID1Offset * 8, sizeof(byte) * 8, ID1Size); }
         }
 
         /// <summary>
@@ -103,7 +101,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> ID2
         {
-            get { return RawData.ReadMany<byte>(ID2Offset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), ID2Size); }
+            get { return RawData.ReadMany<byte>(ID2Offset * 8, sizeof(byte) * 8, ID2Size); }
         }
 
         /// <summary>
@@ -111,7 +109,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> ID3
         {
-            get { return RawData.ReadMany<byte>(ID3Offset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), ID3Size); }
+            get { return RawData.ReadMany<byte>(ID3Offset * 8, sizeof(byte) * 8, ID3Size); }
         }
 
         /// <summary>
@@ -119,7 +117,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> ID4
         {
-            get { return RawData.ReadMany<byte>(ID4Offset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), ID4Size); }
+            get { return RawData.ReadMany<byte>(ID4Offset * 8, sizeof(byte) * 8, ID4Size); }
         }
 
         /// <summary>
@@ -127,7 +125,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> BoardID
         {
-            get { return RawData.ReadMany<byte>(BoardIDOffset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), BoardIDSize); }
+            get { return RawData.ReadMany<byte>(BoardIDOffset * 8, sizeof(byte) * 8, BoardIDSize); }
         }
 
         /// <summary>
@@ -135,7 +133,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> VariantID
         {
-            get { return RawData.ReadMany<byte>(VariantIDOffset * 8, BitConverter.ToUInt16(new byte[] { 0x08, 0x00 }, 0), VariantIDSize); }
+            get { return RawData.ReadMany<byte>(VariantIDOffset * 8, sizeof(byte) * 8, VariantIDSize); }
         }
 
         #endregion

@@ -213,16 +213,14 @@ namespace OBLAREN
         /// </summary>
         public RMAUserDefinedAlarms UserDefAlarmsInfo
         {
-            // PreDefAlarmInfoSize (8) serves here only as the bit width of each byte element, and
-            // UserDefAlarmInfoSize as the count.
-            get { return new RMAUserDefinedAlarms(RawData.ReadMany<byte>(UserDefAlarmInfoOffset * 8, PreDefAlarmInfoSize, UserDefAlarmInfoSize)); }
+            get { return new RMAUserDefinedAlarms(RawData.ReadMany<byte>(UserDefAlarmInfoOffset * 8, sizeof(byte) * 8, UserDefAlarmInfoSize)); }
         }
         /// <summary>
         /// RMA Module User Defined Alarm
         /// </summary>
         public IEnumerable<byte> UserDefAlarmsInfo_Raw
         {
-            get { return RawData.ReadMany<byte>(UserDefAlarmInfoOffset * 8, PreDefAlarmInfoSize, UserDefAlarmInfoSize); }
+            get { return RawData.ReadMany<byte>(UserDefAlarmInfoOffset * 8, sizeof(byte) * 8, UserDefAlarmInfoSize); }
         }
 
         /// <summary>
@@ -230,14 +228,14 @@ namespace OBLAREN
         /// </summary>
         public string AdapterFactoryID
         {
-            get { return RawData.ReadMany<byte>(AdapterFactoryIDOffset * 8, PreDefAlarmInfoSize, AdapterFactoryIDSize).ToASCIIString().Trim('\0'); }// 13 characters for the "NA-01A13100404" plus terminator, but does not account for the NULL terminator when decoding raw to string in read function
+            get { return RawData.ReadMany<byte>(AdapterFactoryIDOffset * 8, sizeof(byte) * 8, AdapterFactoryIDSize).ToASCIIString().Trim('\0'); }// 13 characters for the "NA-01A13100404" plus terminator, but does not account for the NULL terminator when decoding raw to string in read function
         }
         /// <summary>
         /// Adapter Factory ID
         /// </summary>
         public IEnumerable<byte> AdapterFactoryID_Raw
         {
-            get { return RawData.ReadMany<byte>(AdapterFactoryIDOffset * 8, PreDefAlarmInfoSize, AdapterFactoryIDSize); }// 13 characters for the "NA-01A13100404" plus terminator, but does not account for the NULL terminator when decoding raw to string in read function
+            get { return RawData.ReadMany<byte>(AdapterFactoryIDOffset * 8, sizeof(byte) * 8, AdapterFactoryIDSize); }// 13 characters for the "NA-01A13100404" plus terminator, but does not account for the NULL terminator when decoding raw to string in read function
         }
 
         /// <summary>
@@ -247,7 +245,7 @@ namespace OBLAREN
         {
             get
             {
-                var bytes = RawData.ReadMany<byte>(AdapterFWVersionOffset * 8, PreDefAlarmInfoSize, AdapterFWVersionSize); // little endian 16b, return as rabbit byte swapped
+                var bytes = RawData.ReadMany<byte>(AdapterFWVersionOffset * 8, sizeof(byte) * 8, AdapterFWVersionSize); // little endian 16b, return as rabbit byte swapped
                 // Byte 0 is the build. In byte 1, bit 7 selects 'B' or 'R', bits 6-4 are the major
                 // and bits 3-0 the minor. Bytes {0x05,0x92} give "B1.2.05".
                 int build = bytes.ToArray()[0];
@@ -264,7 +262,7 @@ namespace OBLAREN
         /// </summary>
         public IEnumerable<byte> AdapterFWVersion_Raw
         {
-            get { return RawData.ReadMany<byte>(AdapterFWVersionOffset * 8, PreDefAlarmInfoSize, AdapterFWVersionSize); }
+            get { return RawData.ReadMany<byte>(AdapterFWVersionOffset * 8, sizeof(byte) * 8, AdapterFWVersionSize); }
         }
         #endregion
 
