@@ -871,9 +871,9 @@ namespace OBLAREN
             // the total RMA length in bytes, including this first 4-byte block.
             uint start_id = RMA_Start_Block;
             byte[] rmaRawData = new byte[0];
-            byte[] d_ω_nt = new byte[0];
+            byte[] dat = new byte[0];
 
-            int d_len = d_ω_nt.Length;
+            int d_len = dat.Length;
 
             uint d_in = 0;
 
@@ -940,26 +940,26 @@ namespace OBLAREN
 
                 if (feigreaderselected)
                 {
-                    d_ω_nt = feigReader.FeigReadBlocks(passwordprotected, password, start_id, blocks);
+                    dat = feigReader.FeigReadBlocks(passwordprotected, password, start_id, blocks);
                 }
                 else
                 {
-                    d_ω_nt = hidreader.HIDReadBlocks(passwordprotected, password, start_id, blocks);
+                    dat = hidreader.HIDReadBlocks(passwordprotected, password, start_id, blocks);
                 }
 
-                d_len = d_ω_nt.Length;
+                d_len = dat.Length;
                 start_id += blocks;                                 //increment the start_id by the amount of blocks previously read (that takes care of changing the range simply)
 
                 // Copying stops at ChunkSize or when the read returns fewer bytes; in the short
                 // case the rest of rmaRawData stays zero-filled.
                 while ((i < ChunkSize) && (0 < d_len--))
                 {
-                    rmaRawData[i++] = d_ω_nt[d_in++];
+                    rmaRawData[i++] = dat[d_in++];
                 }
 
                 // The RMA is built only when the second read returned any data at all; a partial
                 // read is still parsed.
-                if (d_ω_nt.Length != 0)
+                if (dat.Length != 0)
                 {
                     try
                     {

@@ -34,10 +34,10 @@ namespace OBLAREN
             // The length is in bits, e.g. 17 response bytes give 136 (0x88), sent in two bytes,
             // most significant first.
             int crc_frame_len = numberofbytesinresponse * 8; // length in BITS
-            byte lobyte = (byte)((crc_frame_len & 0xFF00) >> 8);
-            byte hibyte = (byte)(crc_frame_len & 0x00FF);
-            Frame.Add(lobyte);
+            byte hibyte = (byte)((crc_frame_len & 0xFF00) >> 8);
+            byte lobyte = (byte)(crc_frame_len & 0x00FF);
             Frame.Add(hibyte);
+            Frame.Add(lobyte);
 
             // The bytes added so far are the reader's transparent-mode header. The tag command
             // itself follows from AddGenericSTFrame.
@@ -226,12 +226,12 @@ namespace OBLAREN
             }
             AddGenericSTFrame(chprmbl);
 
-            int c = SendReceiveFrame(numberofbytesinresponse);
-            if (c == 0)
+            int errcode = SendReceiveFrame(numberofbytesinresponse);
+            if (errcode == 0)
             {
                 length = Frame.ElementAt(1);
             }
-            return c;
+            return errcode;
         }
 
         public int ReadMailbox(bool fastmode, byte pointer, byte length, ref byte[] data)
