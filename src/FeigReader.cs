@@ -55,7 +55,6 @@ namespace OBLAREN
         {
             string numbersonly = Regex.Match(readername, @"\d+").Value;
             devID = long.Parse(numbersonly);
-            Readername = devID;
             RMA_Start_Block = startblock;
             RMA_Last_Block = lastblock;
         }
